@@ -7,6 +7,9 @@ namespace RetrieveUsingADO
 {
     class Program
     {
+        // The one connection setting: ADVENTUREWORKS_CONNECTION, or else the AdventureWorks server below.
+        static readonly string strConnection = Environment.GetEnvironmentVariable("ADVENTUREWORKS_CONNECTION")
+            ?? "Server=dbserver.example\\SQL2005;Database=AdventureWorks;user id=sa;password=YOUR_PASSWORD;Connection timeout = 5 ;Pooling='false';";
         static void Main(string[] args)
         {
             displaySettings();
@@ -122,7 +125,7 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             SqlConnection conn;
-            string strCon = "Server=dbserver.example\\SQL2005;Database=AdventureWorks;user id=sa;password=YOUR_PASSWORD;Connection timeout = 5 ;Pooling='false';";
+            string strCon = strConnection;
             conn = new SqlConnection(strCon); 
             try
             {
@@ -159,7 +162,7 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             SqlConnection conn;
-            string strCon = "Server=dbserver.example\\SQL2005;Database=AdventureWorks;user id=sa;password=YOUR_PASSWORD;Connection timeout = 5 ;Pooling='false';";
+            string strCon = strConnection;
             conn = new SqlConnection(strCon);
             try
             {
@@ -186,7 +189,7 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             SqlConnection conn;
-            string strCon = "Server=dbserver.example\\SQL2005;Database=AdventureWorks;user id=sa;password=YOUR_PASSWORD;Connection timeout = 5 ;Pooling='false';";
+            string strCon = strConnection;
             conn = new SqlConnection(strCon);
             try
             {
@@ -213,14 +216,13 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             XPathNavigator nav;
-            // This reads a file none of the steps here write, so it must already exist when the
-            // XML pass starts, or every pass throws.
-            XPathDocument docNav = new XPathDocument(@"c:\LinQInsertDirect.xml");
+            // This reads the file that GatherDataADOInsertDirect writes just before this step.
+            XPathDocument docNav = new XPathDocument(@"c:\ADOInsertDirect.xml");
             nav = docNav.CreateNavigator();
             XPathNodeIterator tableIter;
             // The predicate keeps only Pass elements whose sibling Pass value is over 250; with
             // passes 0 to 500 in the file, that selects 250 nodes.
-            string exp = "/NewDataSet/LinQInsertDirect/Pass[../Pass>250]";
+            string exp = "/NewDataSet/ADOInsertDirect/Pass[../Pass>250]";
 
             tableIter = nav.Select(exp);
             int sum = 0;
@@ -236,7 +238,7 @@ namespace RetrieveUsingADO
         {
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            string strCon = "Server=dbserver.example\\SQL2005;Database=AdventureWorks;user id=sa;password=YOUR_PASSWORD;Connection timeout = 5 ;Pooling='false';";
+            string strCon = strConnection;
             // The adapter opens and closes its own connection inside Fill, so connection setup is
             // timed here too.
             SqlDataAdapter da = new SqlDataAdapter("select * from sales.customer", strCon);
