@@ -75,7 +75,7 @@ namespace RetrieveUsingADO.Tests
 
         public void Dispose()
         {
-            Process.GetProcessById(server.Id).Kill();
+            server.Kill();
             Directory.Delete(WorkingDirectory, true);
         }
     }
@@ -124,8 +124,9 @@ namespace RetrieveUsingADO.Tests
             var (output, directory) = ProgramRun.Run(connection);
             listener.Stop();
             Assert.Contains(error.Message, output);
-            Assert.All(ProgramRun.Timings(directory, "ADORead"), row => Assert.Equal(-1, (long)row.Element("Value")!));
-            Assert.Equal(501, ProgramRun.Timings(directory, "ADORead").Length);
+            XElement[] rows = ProgramRun.Timings(directory, "ADORead");
+            Assert.Equal(501, rows.Length);
+            Assert.All(rows, row => Assert.Equal(-1, (long)row.Element("Value")!));
             Directory.Delete(directory, true);
         }
     }
