@@ -48,7 +48,7 @@ def run(sql):
 def result_set(columns, rows):
     ints = [any(r[i] is not None for r in rows) and all(r[i] is None or isinstance(r[i], int) for r in rows)
             for i in range(len(columns))]
-    out = struct.pack("<BH", 0x81, len(columns))
+    out = bytearray(struct.pack("<BH", 0x81, len(columns)))  # grows in place, row by row
     for column, is_int in zip(columns, ints):
         out += struct.pack("<IH", 0, 1) + (b"\x26\x08" if is_int else b"\xe7\x40\x1f" + COLLATION) + b_varchar(column[0])
     for row in rows:
