@@ -125,8 +125,7 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             SqlConnection conn;
-            string strCon = strConnection;
-            conn = new SqlConnection(strCon); 
+            conn = new SqlConnection(strConnection); 
             try
             {
                 conn.Open();
@@ -162,8 +161,7 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             SqlConnection conn;
-            string strCon = strConnection;
-            conn = new SqlConnection(strCon);
+            conn = new SqlConnection(strConnection);
             try
             {
                 conn.Open();
@@ -189,8 +187,7 @@ namespace RetrieveUsingADO
             Stopwatch sw = new Stopwatch();
             sw.Start();
             SqlConnection conn;
-            string strCon = strConnection;
-            conn = new SqlConnection(strCon);
+            conn = new SqlConnection(strConnection);
             try
             {
                 conn.Open();
@@ -238,10 +235,9 @@ namespace RetrieveUsingADO
         {
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            string strCon = strConnection;
             // The adapter opens and closes its own connection inside Fill, so connection setup is
             // timed here too.
-            SqlDataAdapter da = new SqlDataAdapter("select * from sales.customer", strCon);
+            SqlDataAdapter da = new SqlDataAdapter("select * from sales.customer", strConnection);
             // Fill names its first table "Table", not "sales.customer", so this mapping does not
             // apply; the code reads Tables[0] by index instead of by name.
             da.TableMappings.Add("sales.customer", "customer");
