@@ -140,12 +140,12 @@ namespace RetrieveUsingADO
             }
             SqlCommand cmd = new SqlCommand("select * from sales.customer", conn);
             SqlDataReader dr = cmd.ExecuteReader();
-            double intFree = 0;
+            double total = 0;
             while (dr.Read())
             {
                 // The running total keeps the reader consuming every row of the first column, so
                 // the timing covers the full result set rather than just the query start.
-                intFree += Convert.ToDouble(dr[0]);
+                total += Convert.ToDouble(dr[0]);
             }
             dr.Close();
             cmd.Dispose();
@@ -246,10 +246,10 @@ namespace RetrieveUsingADO
             // Filtering happens in memory after the whole customer table has been loaded, so the
             // time includes the full fetch, not just the rows over 250.
             DataRow[] drs = ds.Tables[0].Select("CustomerID > 250");
-            double intFree = 0;
+            double total = 0;
             foreach (DataRow r in drs)
             {
-                intFree += Convert.ToDouble(r[0]);
+                total += Convert.ToDouble(r[0]);
             }
             sw.Stop();
             return (sw.ElapsedTicks / 100);
